@@ -1,0 +1,38 @@
+using System;
+using System.Text.RegularExpressions;
+using SYSAFEN.Licensing.Shared.Utils;
+
+namespace SYSAFEN.Licensing.ServiceLib.ProductVersionFinders
+{
+	class AutomaterialVersionFinder : IProductVersionFinder
+	{
+		private static readonly string registryKeyName =
+			@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VP Automap";
+		private static readonly string registryValueName = "DisplayVersion";
+
+		public static void Register()
+		{
+			ProductVersionFinderFactory.Default.Register<AutomaterialVersionFinder>("Automaterial");
+			ProductVersionFinderFactory.Default.Register<AutomaterialVersionFinder>("Automap");
+			ProductVersionFinderFactory.Default.Register<AutomaterialVersionFinder>
+				(new Guid("85c2531f-dc63-44df-a98b-aa871ae1fa69"));
+		}
+
+		public Version GetInstalledVersion()
+		{
+			string val = (string)RegistryUtil.RegistryGetValue(Microsoft.Win32.RegistryHive.LocalMachine,
+				registryKeyName, registryValueName);
+
+			if (string.IsNullOrEmpty(val))
+				return null;
+
+			string cleanVersion = Regex.Replace(val, "[^0-9.]", "");
+			return new Version(cleanVersion);
+		}
+		public DateTime? GetInstallationTime()
+		{
+			var query = new RegQuery(Microsoft.Win32.RegistryHive.LocalMachine, registryKeyName);
+			return query.LastWriteTime;
+		}
+	}
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Text.RegularExpressions;
+using SYSAFEN.Licensing.Shared.Utils;
+
+namespace SYSAFEN.Licensing.ServiceLib.ProductVersionFinders
+{
+	class LicensemanagerVersionFinder : IProductVersionFinder
+	{
+		private static readonly string registryKeyName =
+			@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VP Licensing\";
+		private static readonly string registryValueName = "DisplayVersion";
+
+		public static void Register()
+		{
+			ProductVersionFinderFactory.Default.Register<LicensemanagerVersionFinder>("Licensemanager");
+			ProductVersionFinderFactory.Default.Register<LicensemanagerVersionFinder>("License Manager");
+		}
+
+		public Version GetInstalledVersion()
+		{
+			string val = (string)RegistryUtil.RegistryGetValue(Microsoft.Win32.RegistryHive.LocalMachine,
+				registryKeyName, registryValueName);
+
+			if (string.IsNullOrEmpty(val))
+				return null;
+
+			string cleanVersion = Regex.Replace(val, "[^0-9.]", "");
+			return new Version(cleanVersion);
+		}
+		public DateTime? GetInstallationTime()
+		{
+			var query = new RegQuery(Microsoft.Win32.RegistryHive.LocalMachine, registryKeyName);
+			return query.LastWriteTime;
+		}
+	}
+}
