@@ -120,9 +120,7 @@ namespace SYSAFEN.Licensing.LicenseUtil
                 }
                 else
                 {
-                    // The path is absolute, so it matches only a root element named Message; with
-                    // a Response root this finds nothing and no failure text is printed.
-                    string errMsg = document.SelectSingleNode("/Message")?.InnerText;
+                    string errMsg = document.SelectSingleNode("/Response/Message")?.InnerText;
                     if (!String.IsNullOrEmpty(errMsg))
                     {
                         Console.Write("  Activation failed: ");
@@ -149,7 +147,7 @@ namespace SYSAFEN.Licensing.LicenseUtil
                 }
                 else
                 {
-                    string errMsg = document.SelectSingleNode("/Message")?.InnerText;
+                    string errMsg = document.SelectSingleNode("/Response/Message")?.InnerText;
                     if (!String.IsNullOrEmpty(errMsg))
                     {
                         Console.Write("  License release failed: ");
@@ -178,7 +176,7 @@ namespace SYSAFEN.Licensing.LicenseUtil
                         var appInfo = ApplicationInfoModel.ParseXml(node);
                         // True when at least one license of the application is active and bound to
                         // this machine id.
-                        var hasActiveLicense = appInfo.Licenses.Where(l => l.Status == LicenseStatus.Active && l.MachineId.ToLower() == machineId).Count() > 0;
+                        var hasActiveLicense = appInfo.Licenses.Where(l => l.Status == LicenseStatus.Activated && l.MachineId.ToLower() == machineId).Count() > 0;
                         Console.WriteLine($"{appInfo.ApplicationName}  -  {(hasActiveLicense ? "Active" : "Not active")} on this machine");
                         Console.WriteLine($"Total: {appInfo.TotalLicenses}  Active: {appInfo.TotalActiveLicenses}  Free: {appInfo.TotalFreeLicenses}");
                         Console.WriteLine();
@@ -187,7 +185,7 @@ namespace SYSAFEN.Licensing.LicenseUtil
                 }
                 else
                 {
-                    string errMsg = document.SelectSingleNode("/Message")?.InnerText;
+                    string errMsg = document.SelectSingleNode("/Response/Message")?.InnerText;
                     if (!String.IsNullOrEmpty(errMsg))
                     {
                         Console.Write("Could not get application list: ");

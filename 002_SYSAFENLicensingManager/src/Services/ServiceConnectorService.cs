@@ -307,7 +307,7 @@ namespace SYSAFEN.Licensing.Manager.Services
             }, null);
         }
 
-        internal static bool IsLoggedIn(bool ignoreCache)
+        internal static bool IsLoggedIn(bool ignoreCache = false)
         {
             LogService.LogInfo("IsLoggedIn");
 

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using SYSAFEN.Licensing.Manager.MessengerClasses;
 using SYSAFEN.Licensing.Shared.Models;
 using SYSAFEN.Licensing.Shared.Utils;
+using HttpUtils = SYSAFEN.Licensing.Shared.Utils.HttpUtils;
 
 namespace SYSAFEN.Licensing.Manager.Services
 {

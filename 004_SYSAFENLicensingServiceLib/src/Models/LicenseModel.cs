@@ -59,7 +59,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 
             LogService.LogInfo($"IsValidLicense => Validating license {license.Id}.", writeToConsole: true);
 
-            if (license.Status != LicenseStatus.Valid)
+            if (license.Status != LicenseStatus.Activated)
             {
                 LogService.LogError("IsValidLicense => Invalid license status.", writeToConsole: true);
                 return false;

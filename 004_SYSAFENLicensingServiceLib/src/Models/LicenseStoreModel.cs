@@ -90,7 +90,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 		{
 			// Licenses with Valid status come first; otherwise any license for the app is returned
 			// so callers can still report on it.
-			var license = Licenses.Where(l => l.ApplicationId == appGuid && l.Status == LicenseStatus.Valid).DefaultIfEmpty(null).First();
+			var license = Licenses.Where(l => l.ApplicationId == appGuid && l.Status == LicenseStatus.Activated).DefaultIfEmpty(null).First();
 
 			// if no valid license is found, return even invalid one
 			if (license == null)
@@ -132,7 +132,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 			{
 				// Despite the name, this only checks for a Valid trial license and never looks at
 				// expiration.
-				return license.Status == LicenseStatus.Valid && license.IsTrial;
+				return license.Status == LicenseStatus.Activated && license.IsTrial;
 			}
 			return false;
 		}

@@ -13,9 +13,9 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
     internal class RegistryStorageService
     {
         private const string settingsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\SYSAFEN\VP License Service\Settings\";
-        private const string licensesRegKey = @"SOFTWARE\SYSAFEN\VP License Service\Licenses\";
+        private const string licensesRegKey = @"SOFTWARE\SYSAFEN\VP License Service\Licenses";
         private const string licensesRegKeyWithHive = @"HKEY_LOCAL_MACHINE\" + licensesRegKey;
-        private const string updatesRegKey = @"SOFTWARE\SYSAFEN\VP License Service\Updates\";
+        private const string updatesRegKey = @"SOFTWARE\SYSAFEN\VP License Service\Updates";
         private const string updatesRegKeyWithHive = @"HKEY_LOCAL_MACHINE\" + updatesRegKey;
 
         internal static void SaveLicense(XmlNode licenseXml)
@@ -348,7 +348,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
             return productId.ToLowerInvariant();
         }
         
-        internal static object GetSetting(string settingName, object defaultValue)
+        internal static object GetSetting(string settingName, object defaultValue = null)
         {
             return Registry.GetValue(settingsKey, settingName, defaultValue);
         }

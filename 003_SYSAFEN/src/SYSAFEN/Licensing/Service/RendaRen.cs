@@ -7,6 +7,7 @@ using System.Timers;
 using SYSAFEN.Licensing.ServiceLib;
 using SYSAFEN.Licensing.ServiceLib.Services;
 using SYSAFEN.Licensing.Shared.Utils;
+using HttpUtils = SYSAFEN.Licensing.Shared.Utils.HttpUtils;
 using SYSAFEN.Licensing.Shared.ServiceContracts;
 
 namespace SYSAFEN.Licensing.Service
