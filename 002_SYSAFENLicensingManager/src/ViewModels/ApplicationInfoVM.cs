@@ -153,7 +153,7 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
         {
             var dialog = new ConfirmDialog();
             dialog.TitleBar.Text = "Release license";
-            dialog.Textbar.Text = "Release the license of " + ApplicationName + " held by this machine?";
+            dialog.Textbar.Text = "Release the license of " + ApplicationName + " held by this other machine?";
             dialog.TextMachine.Text = license.MachineName;
             dialog.okButton.Content = "Release";
             dialog.cancelButton.Content = "Cancel";
@@ -231,8 +231,8 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
 
         #region Helpers
         /// <summary>
-        /// Runs a license service call in a background thread. On success a status message is
-        /// shown and the application list refreshed; on failure the server's message is shown.
+        /// Runs a license service call in a background thread and shows the server's message; on
+        /// success the application list is refreshed.
         /// A null answer means the call failed (already reported) or the user did not log in.
         /// </summary>
         private void RunServiceCall(Func<XmlDocument> serviceCall, string operationName)
@@ -249,14 +249,11 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
                     }
 
                     XmlNode responseNode = response.SelectSingleNode("/Response");
-                    if (responseNode?.Attributes["result"]?.Value == "success")
+                    bool success = responseNode?.Attributes["result"]?.Value == "success";
+                    ShowMessage(operationName + (success ? " succeeded" : " failed"), responseNode?.SelectSingleNode("Message")?.InnerText);
+                    if (success)
                     {
-                        Messenger.Default.Send(new StatusMessage("message_OperationSucceeded", new { OperationName = operationName }, true));
                         Messenger.Default.Send(new PerformActionMessage(PerformActionMessage.ActionName.UpdateAppInfoList));
-                    }
-                    else
-                    {
-                        ShowMessage(operationName + " failed", responseNode?.SelectSingleNode("Message")?.InnerText);
                     }
                 }
                 catch (Exception e)
