@@ -9,16 +9,25 @@ namespace SYSAFEN.Licensing.Shared.Utils
     public static class RegistryUtil
     {
         /// <summary>
-        /// Reads a value from the 64-bit view of the registry where there is one, so a 32-bit
-        /// process finds what installers wrote there. Null when the key or value is missing.
+        /// Reads a value of a key. Null when the key or value is missing.
         /// </summary>
         public static object RegistryGetValue(RegistryHive hive, string keyName, string valueName)
         {
-            var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default;
-            using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
-            using (var key = baseKey.OpenSubKey(keyName.TrimEnd('\\')))
+            using (var key = OpenSubKey(hive, keyName))
             {
                 return key?.GetValue(valueName);
+            }
+        }
+
+        /// <summary>
+        /// Opens a key for reading in the 64-bit view of the registry where there is one, so a
+        /// 32-bit process finds what installers wrote there. Null when the key is missing.
+        /// </summary>
+        internal static RegistryKey OpenSubKey(RegistryHive hive, string keyName)
+        {
+            using (var baseKey = RegistryKey.OpenBaseKey(hive, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default))
+            {
+                return baseKey.OpenSubKey(keyName.TrimEnd('\\'));
             }
         }
     }
@@ -49,8 +58,7 @@ namespace SYSAFEN.Licensing.Shared.Utils
                     return null;
                 try
                 {
-                    using (var baseKey = RegistryKey.OpenBaseKey(hive, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default))
-                    using (var key = baseKey.OpenSubKey(keyName.TrimEnd('\\')))
+                    using (var key = RegistryUtil.OpenSubKey(hive, keyName))
                     {
                         if (key == null)
                             return null;
