@@ -27,7 +27,7 @@ namespace SYSAFEN.Licensing.ServiceLib
         /// </summary>
         static LicenseServiceLib()
         {
-            ServerInfo.ServerAddress = (string)RegistryStorageService.GetSetting("ServerAddress", ServerInfo.ServerAddress) ?? ServerInfo.ServerAddress;
+            ServerInfo.ServerAddress = (string)RegistryStorageService.GetSetting("ServerAddress", ServerInfo.ServerAddress);
             ServerInfo.Host = new Uri(ServerInfo.ServerAddress).Host;
             LogService.LogInfo($"License server: {ServerInfo.ServerAddress}");
 

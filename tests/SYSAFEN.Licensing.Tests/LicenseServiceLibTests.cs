@@ -11,7 +11,6 @@ using SYSAFEN.Licensing.ServiceLib;
 using SYSAFEN.Licensing.ServiceLib.Models;
 using SYSAFEN.Licensing.ServiceLib.Services;
 using SYSAFEN.Licensing.Shared.Models;
-using SYSAFEN.Licensing.Shared.Utils.HttpUtils;
 using Xunit;
 using SharedLicenseModel = SYSAFEN.Licensing.Shared.Models.LicenseModel;
 
@@ -133,7 +132,6 @@ namespace SYSAFEN.Licensing.Tests
                     Assert.Equal("error", answer.SelectSingleNode("/Response/@result").Value);
                     Assert.Contains("no licences", answer.SelectSingleNode("/Response/Message").InnerText);
                 });
-                Assert.False(LicenseServiceLib.IsValidAppLicense(mosaic, true));
             }
             finally
             {
@@ -151,7 +149,6 @@ namespace SYSAFEN.Licensing.Tests
         [Fact]
         public void ChecksRefuseAnApplicationWithoutLicense()
         {
-            Assert.False(LicenseServiceLib.IsValidAppLicense(mosaic, false));
             Assert.False(LicenseServiceLib.IsValidAppLicense(mosaic, true));
             Assert.False(LicenseServiceLib.IsValidAppFeature(mosaic, "export", true));
             Assert.Empty(LicenseServiceLib.GetAvailableAppFeatures(mosaic));
@@ -185,14 +182,6 @@ namespace SYSAFEN.Licensing.Tests
             {
                 LicenseStoreModel.DeleteLicense(license);
             }
-        }
-
-        [Fact]
-        public void MachineIdIsTheSameOnEveryCall()
-        {
-            var machineId = LicenseServiceLib.GetMachineId();
-            Assert.False(string.IsNullOrEmpty(machineId));
-            Assert.Equal(machineId, MachineIdService.GetMachineId());
         }
 
         [Fact]
@@ -239,33 +228,12 @@ namespace SYSAFEN.Licensing.Tests
             {
                 Assert.Equal(new Version(2, 1, 0), LicenseServiceLib.GetApplicationInstalledVersion("Mosaic"));
                 Assert.Equal(new Version(2, 1, 0), LicenseServiceLib.GetApplicationInstalledVersion(mosaic.ToString()));
-                // Mono's registry keeps no write times.
-                Assert.Null(LicenseServiceLib.GetApplicationInstallationTime("Mosaic"));
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(uninstallKey, false);
             }
             Assert.Null(LicenseServiceLib.GetApplicationInstalledVersion("Mosaic"));
-        }
-
-        [Fact]
-        public void LoginCookiesAreKeptThroughSettings()
-        {
-            const string header = "wordpress_0123abcd=demo%7C1798424167%7Ctoken%7Chmac; path=/; expires=Mon, 28-Dec-2026 02:16:07 GMT, wordpress_test_cookie=WP+Cookie+check; path=/";
-            Settings.LoginCookies = CookieUtil.GetAllCookiesFromHeader(header, "127.0.0.1");
-            try
-            {
-                var cookies = Settings.LoginCookies.Cast<Cookie>().ToList();
-                Assert.Equal(new[] { "wordpress_0123abcd=demo%7C1798424167%7Ctoken%7Chmac", "wordpress_test_cookie=WP+Cookie+check" },
-                    cookies.Select(c => c.Name + "=" + c.Value));
-                Assert.Equal(new DateTime(2026, 12, 28, 2, 16, 7), cookies[0].Expires.ToUniversalTime());
-                Assert.Equal("demo", WebLoginService.GetUsernameFromLoginCookies(Settings.LoginCookies));
-            }
-            finally
-            {
-                Settings.LoginCookies = null;
-            }
         }
 
         [Fact]

@@ -94,11 +94,6 @@ namespace SYSAFEN.Licensing.Manager.Services
         /// </summary>
         internal static string ConvertToUnsecureString(SecureString securePassword)
         {
-            if (securePassword == null)
-            {
-                throw new ArgumentNullException(nameof(securePassword));
-            }
-
             IntPtr unmanagedString = IntPtr.Zero;
             try
             {

@@ -88,7 +88,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 
 		internal static License GetLicenseForApplication(Guid appGuid)
 		{
-			// Licenses with Valid status come first; otherwise any license for the app is returned
+			// Licenses with Activated status come first; otherwise any license for the app is returned
 			// so callers can still report on it.
 			var license = Licenses.Where(l => l.ApplicationId == appGuid && l.Status == LicenseStatus.Activated).DefaultIfEmpty(null).First();
 
@@ -130,7 +130,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 			License license = GetLicenseForApplication(appGuid);
 			if (license != null)
 			{
-				// Despite the name, this only checks for a Valid trial license and never looks at
+				// Despite the name, this only checks for an Activated trial license and never looks at
 				// expiration.
 				return license.Status == LicenseStatus.Activated && license.IsTrial;
 			}

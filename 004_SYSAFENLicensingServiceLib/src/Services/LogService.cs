@@ -38,12 +38,6 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
             WriteToConsole(message, SYSAFEN.Licensing.Shared.Services.LogService.LogLevels.Info, important, writeToConsole);
         }
 
-        public static void LogWarning(string message, bool withTimeStamp = true, bool important = false, bool writeToConsole = false)
-        {
-            logger.LogWarning(message, withTimeStamp, important);
-            WriteToConsole(message, SYSAFEN.Licensing.Shared.Services.LogService.LogLevels.Warning, important, writeToConsole);
-        }
-
         public static void LogError(string message, bool withTimeStamp = true, bool important = false, bool writeToConsole = false)
         {
             logger.LogError(message, withTimeStamp, important);

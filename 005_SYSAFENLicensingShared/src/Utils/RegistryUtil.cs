@@ -56,21 +56,14 @@ namespace SYSAFEN.Licensing.Shared.Utils
             {
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                     return null;
-                try
+                using (var key = RegistryUtil.OpenSubKey(hive, keyName))
                 {
-                    using (var key = RegistryUtil.OpenSubKey(hive, keyName))
-                    {
-                        if (key == null)
-                            return null;
-                        if (RegQueryInfoKey(key.Handle, null, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
-                            IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out long lastWriteTime) != 0)
-                            return null;
-                        return DateTime.FromFileTime(lastWriteTime);
-                    }
-                }
-                catch (Exception)
-                {
-                    return null;
+                    if (key == null)
+                        return null;
+                    if (RegQueryInfoKey(key.Handle, null, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                        IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out long lastWriteTime) != 0)
+                        return null;
+                    return DateTime.FromFileTime(lastWriteTime);
                 }
             }
         }
