@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
+using System.Text;
+using System.Threading;
 using System.Xml;
 using LicenseServer;
 using Microsoft.Win32;
@@ -27,19 +29,23 @@ namespace SYSAFEN.Licensing.Tests
 
         public LicenseServerFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
             Server = new Server(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LicenseServerData.xml"));
-            Server.Start(port);
+            Server.Start(FreePort());
             previousServerAddress = Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + serviceKey + "Settings", "ServerAddress", null);
             DeleteWrittenValues();
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + serviceKey + "Settings", "ServerAddress", Server.Address);
         }
 
         public Server Server { get; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public void Dispose()
         {
@@ -99,6 +105,10 @@ namespace SYSAFEN.Licensing.Tests
         {
             Assert.False(LicenseServiceLib.Login("demo", Secure("wrong"), false, out var refusal));
             Assert.Equal("The password you entered for the username demo is incorrect.", refusal);
+            // The stored cookies of demo are not those of another user: that login goes to the server.
+            Assert.True(LicenseServiceLib.Login("demo", Secure("demo-password"), false, out _));
+            Assert.False(LicenseServiceLib.Login("someone", Secure("demo-password"), false, out var unknown));
+            Assert.Equal("Unknown username.", unknown);
             try
             {
                 Assert.True(LicenseServiceLib.Login("demo", Secure("demo-password"), true, out var message));
@@ -201,6 +211,7 @@ namespace SYSAFEN.Licensing.Tests
             Assert.Null(loginService.SendLogin("demo", Secure("wrong"), false, out var message));
             Assert.Contains("incorrect", message);
             Assert.Null(loginService.SendLogin("demo", Secure("wrong"), false, out _));
+            Assert.Null(loginService.SendLogin("demo", Secure("wrong"), false, out _));
             Assert.Throws<LoginMaxRetriesExceededException>(() => loginService.SendLogin("demo", Secure("demo-password"), false, out _));
         }
 
@@ -228,12 +239,62 @@ namespace SYSAFEN.Licensing.Tests
             {
                 Assert.Equal(new Version(2, 1, 0), LicenseServiceLib.GetApplicationInstalledVersion("Mosaic"));
                 Assert.Equal(new Version(2, 1, 0), LicenseServiceLib.GetApplicationInstalledVersion(mosaic.ToString()));
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + uninstallKey, "DisplayVersion", "unknown");
+                Assert.Null(LicenseServiceLib.GetApplicationInstalledVersion("Mosaic"));
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(uninstallKey, false);
             }
             Assert.Null(LicenseServiceLib.GetApplicationInstalledVersion("Mosaic"));
+        }
+
+        [Fact]
+        public void AnswersThatAreNoResponseCountAsFailures()
+        {
+            // A web page where the server should be: the stored versions stay in use.
+            Assert.Contains("1.6.1", LicenseServiceLib.GetApplicationVersionAsXml("LicenseManager"));
+            Settings.UpdateInfosLastReteivedFromServer = DateTime.MinValue;
+            UpdateStoreModel.InvalidateCache();
+            var page = new HttpListener();
+            var address = $"http://127.0.0.1:{LicenseServerFixture.FreePort()}/";
+            page.Prefixes.Add(address);
+            page.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    while (page.IsListening)
+                    {
+                        var context = page.GetContext();
+                        var body = Encoding.UTF8.GetBytes("<html><body>Site maintenance</body></html>");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The page was closed.
+                }
+            });
+            ServerInfo.ServerAddress = address;
+            try
+            {
+                Assert.Contains("1.6.1", LicenseServiceLib.GetApplicationVersionAsXml("LicenseManager"));
+
+                var loginService = new WebLoginService(address);
+                Assert.Null(loginService.SendLogin("demo", Secure("demo-password"), false, out var message));
+                Assert.Equal("There was an error connecting to the server.", message);
+                var cookies = new CookieCollection { new Cookie("wordpress_0a1b", "demo%7C1", "/", "127.0.0.1") };
+                Assert.False(loginService.AreLoginCookiesValid(cookies));
+                Assert.False(loginService.Logout(cookies));
+            }
+            finally
+            {
+                ServerInfo.ServerAddress = fixture.Server.Address;
+                UpdateStoreModel.InvalidateCache();
+                page.Close();
+            }
         }
 
         [Fact]

@@ -16,7 +16,8 @@ namespace SYSAFEN.Licensing.Manager.Services
             logger.LogDebug($"LogService.ctor => Logging level read from registry: {loggingLevel}", true, true);
             if (loggingLevel != null)
             {
-                Enum.TryParse<SYSAFEN.Licensing.Shared.Services.LogService.LogLevels>(loggingLevel, true, out logger.LogLevel);
+                if (Enum.TryParse<SYSAFEN.Licensing.Shared.Services.LogService.LogLevels>(loggingLevel, true, out var logLevel))
+                    logger.LogLevel = logLevel;
             }
 
             LogInfo($"Logger started. Logging level: {logger.LogLevel}.");

@@ -136,6 +136,11 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
             }, TaskCreationOptions.LongRunning)
             .ContinueWith(task =>
             {
+                if (task.IsFaulted)
+                {
+                    LogService.LogError(new Exception("Refreshing the application list failed.", task.Exception));
+                    Messenger.Default.Send(new StatusMessage("message_OperationFailed", new { OperationName = "Application list refresh" }, true));
+                }
                 Messenger.Default.Send(new ProgressValueMessage()
                 {
                     ProgressOwner = "RefreshAppList",
@@ -214,8 +219,8 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
         {
             var xmlDoc = ServiceConnectorService.GetApplicationVersion(appGuid.ToString());
             // The XPath holds a trailing space inside the quotes, exactly as written; the result
-            // is null when no node matches.
-            var productVersionNode = xmlDoc.SelectSingleNode("//ProductVersion ");
+            // is null when the service gave no answer or no node matches.
+            var productVersionNode = xmlDoc?.SelectSingleNode("//ProductVersion ");
             if (productVersionNode == null) return null;
             return ProductVersionModel.ParseXml(productVersionNode);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media.Effects;
 
 namespace SYSAFEN.Licensing.Manager.Views
@@ -48,8 +49,9 @@ namespace SYSAFEN.Licensing.Manager.Views
         private void FrameworkElement_OnLoaded(object sender, RoutedEventArgs e)
         {
            
-            // Pressing the mouse anywhere on the window drags it.
-            this.MouseDown += delegate { this.DragMove(); };
+            // Pressing the left mouse button anywhere on the window drags it; DragMove throws for
+            // any other button.
+            this.MouseDown += (s, args) => { if (args.LeftButton == MouseButtonState.Pressed) this.DragMove(); };
 
             // This centres the dialog over its owner. For example, with owner Left 100 and Width
             // 800 and dialog Width 400, the result is 100 + 400 - 200 = 300.

@@ -58,9 +58,9 @@ namespace SYSAFEN.Licensing.Manager.Views
 
         private void FrameworkElement_OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Pressing the mouse anywhere on the window drags it, which is the only way to move
-            // the dialog.
-            this.MouseDown += delegate { this.DragMove(); };
+            // Pressing the left mouse button anywhere on the window drags it, which is the only
+            // way to move the dialog; DragMove throws for any other button.
+            this.MouseDown += (s, args) => { if (args.LeftButton == MouseButtonState.Pressed) this.DragMove(); };
 
             ImageBrush ibGreySmall = new ImageBrush();
             // Relative URIs resolve against this window's XAML location, so moving the file or the
@@ -78,7 +78,7 @@ namespace SYSAFEN.Licensing.Manager.Views
         private void YesBtn_MouseEnter(object sender, MouseEventArgs e)
         {
             ImageBrush ibGreySmall = new ImageBrush();
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
+            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN On.png", UriKind.Relative));
             yesBtn.Background = ibGreySmall;
 
             e.Handled = true;

@@ -127,8 +127,8 @@ namespace SYSAFEN.Licensing.ServiceLib.Models
 
             if (responseAsXml != null)
 			{
-                // Throws if the response has no Response element or no result attribute.
-                var issuccess = responseAsXml.SelectSingleNode("/Response").Attributes["result"].Value == "success";
+                // A response without a Response element or result attribute counts as a failure.
+                var issuccess = responseAsXml.SelectSingleNode("/Response")?.Attributes["result"]?.Value == "success";
 
 				if (issuccess)
 				{

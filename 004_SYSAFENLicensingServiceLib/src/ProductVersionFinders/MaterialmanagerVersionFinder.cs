@@ -29,7 +29,7 @@ namespace SYSAFEN.Licensing.ServiceLib.ProductVersionFinders
 				return null;
 
 			string cleanVersion = Regex.Replace(val, "[^0-9.]", "");
-			return new Version(cleanVersion);
+			return Version.TryParse(cleanVersion, out Version version) ? version : null;
 		}
 		public DateTime? GetInstallationTime()
 		{

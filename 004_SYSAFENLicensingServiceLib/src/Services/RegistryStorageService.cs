@@ -250,10 +250,9 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
         {
             LogService.LogInfo(string.Format("SaveUpdateInfo => Saving update info {0}.", productId));
 
-            var updateStorageId = GetUpdateStorageId(productId);
-
             try
             {
+                var updateStorageId = GetUpdateStorageId(productId);
                 Registry.SetValue(updatesRegKeyWithHive, updateStorageId, updateXml.OuterXml, RegistryValueKind.String);
                 LogService.LogInfo("SaveUpdateInfo => Update info saved.");
             }

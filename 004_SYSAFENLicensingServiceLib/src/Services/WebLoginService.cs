@@ -95,7 +95,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
             serverMessage = null;
 
             CookieCollection result = Settings.LoginCookies;
-            if (!AreLoginCookiesValid(result))
+            if (!AreLoginCookiesValid(result) || GetUsernameFromLoginCookies(result) != username)
             {
                 Settings.LoginCookies = null;
                 result = SendLogin(username, password, staySignedIn, out serverMessage);
@@ -149,7 +149,8 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                     req.Cookies.Add(cookies);
                     req.Fields.Add("action", ServerInfo.ActionCheckLoginCookies);
 
-                    using (response = req.Send())
+                    // Disposed in finally, so that the catch can still read it.
+                    response = req.Send();
                     {
                         if (response == null)
                             return false;
@@ -173,7 +174,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                     ex.Data.Add($"{nameof(response)}.Headers", response.Headers);
                 }
 
-                ex.Data.Add(nameof(responseXml), responseXml);
+                ex.Data.Add(nameof(responseXml), responseXml?.ToString());
                 if (responseXml != null)
                 {
                     ex.Data.Add($"{nameof(responseXml)}.OuterXml", responseXml.OuterXml);
@@ -216,7 +217,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
         {
             LogService.LogDebug($"Trying to log in to server (username:{username})", true);
 
-            if (failedLoginCount >= maxRetries - 1)
+            if (failedLoginCount >= maxRetries)
             {
                 LogService.LogDebug("Login attempt failed - too many retries.", true);
                 throw new LoginMaxRetriesExceededException("Exceeded maximum number of login attempts.");
@@ -238,7 +239,8 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
                 try
                 {
-                    using (response = req.Send())
+                    // Disposed in finally, so that the catch can still read it.
+                    response = req.Send();
                     {
 
                         responseXml = new XmlDocument();
@@ -270,7 +272,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                         ex.Data.Add($"{nameof(response)}.Headers", response.Headers);
                     }
 
-                    ex.Data.Add(nameof(responseXml), responseXml);
+                    ex.Data.Add(nameof(responseXml), responseXml?.ToString());
                     if (responseXml != null)
                     {
                         ex.Data.Add($"{nameof(responseXml)}.OuterXml", responseXml.OuterXml);
@@ -316,7 +318,8 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
                 try
                 {
-                    using (response = req.Send())
+                    // Disposed in finally, so that the catch can still read it.
+                    response = req.Send();
                     {
                         responseXml = new XmlDocument();
                         responseXml.Load(response.GetResponseStream());
@@ -340,7 +343,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                         ex.Data.Add($"{nameof(response)}.Headers", response.Headers);
                     }
 
-                    ex.Data.Add(nameof(responseXml), responseXml);
+                    ex.Data.Add(nameof(responseXml), responseXml?.ToString());
                     if (responseXml != null)
                     {
                         ex.Data.Add($"{nameof(responseXml)}.OuterXml", responseXml.OuterXml);

@@ -12,7 +12,6 @@ namespace SYSAFEN.Licensing.Shared.Utils.HttpUtils
     public class WwwFormUrlencoded : IDisposable
     {
         private readonly string url;
-        private HttpWebResponse response;
 
         public WwwFormUrlencoded(string url)
         {
@@ -51,13 +50,15 @@ namespace SYSAFEN.Licensing.Shared.Utils.HttpUtils
                 stream.Write(bodyBytes, 0, bodyBytes.Length);
             }
 
-            response = (HttpWebResponse)request.GetResponse();
-            return response;
+            return (HttpWebResponse)request.GetResponse();
         }
 
+        /// <summary>
+        /// Holds nothing to release: the response belongs to the caller, whose error handling
+        /// still reads it after this request is disposed.
+        /// </summary>
         public void Dispose()
         {
-            response?.Dispose();
         }
     }
 }
