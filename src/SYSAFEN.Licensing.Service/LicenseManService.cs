@@ -36,10 +36,7 @@ namespace SYSAFEN.Licensing.Service
 
         int GetClientIdFromHeaders()
         {
-            var operationContext = OperationContext.Current;
-            var requestContext = operationContext.RequestContext;
-            var requestMessage = requestContext.RequestMessage;
-            var messageHeaders = requestMessage.Headers;
+            var messageHeaders = OperationContext.Current.RequestContext.RequestMessage.Headers;
             var idx = messageHeaders.FindHeader("ClientId", "");
             if (idx != -1)
                 return messageHeaders.GetHeader<int>(idx);
@@ -58,8 +55,7 @@ namespace SYSAFEN.Licensing.Service
             var clientId = GetClientIdFromHeaders().ToString();
             if (clientId == "-1")
                 return null;
-            var obj = __cache_LastOperationMessage.Get(clientId);
-            return (string)obj;
+            return (string)__cache_LastOperationMessage.Get(clientId);
         }
 
         public bool IsValidAppLicense(Guid appGuid)
@@ -242,9 +238,8 @@ namespace SYSAFEN.Licensing.Service
             {
                 using (var securePassword = new SecureString())
                 {
-                    var s = password;
-                    for (int i = 0; i < s.Length; i++)
-                        securePassword.AppendChar(s[i]);
+                    for (int i = 0; i < password.Length; i++)
+                        securePassword.AppendChar(password[i]);
                     password = null;
                     securePassword.MakeReadOnly();
                     StoreLastOperationMessage(nameof(Login), "OK");

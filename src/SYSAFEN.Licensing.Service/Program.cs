@@ -67,54 +67,33 @@ namespace SYSAFEN.Licensing.Service
         {
             if (IsInstalled()) return;
 
-            try
+            using (AssemblyInstaller installer = GetInstaller())
             {
-                using (AssemblyInstaller installer = GetInstaller())
+                IDictionary state = new Hashtable();
+                try
                 {
-                    IDictionary state = new Hashtable();
+                    installer.Install(state);
+                    installer.Commit(state);
+                }
+                catch
+                {
                     try
                     {
-                        installer.Install(state);
-                        installer.Commit(state);
+                        installer.Rollback(state);
                     }
-                    catch
-                    {
-                        try
-                        {
-                            installer.Rollback(state);
-                        }
-                        catch { }
-                        throw;
-                    }
+                    catch { }
+                    throw;
                 }
-            }
-            catch
-            {
-                throw;
             }
         }
 
         static void UninstallService()
         {
             if (!IsInstalled()) return;
-            try
+            using (AssemblyInstaller installer = GetInstaller())
             {
-                using (AssemblyInstaller installer = GetInstaller())
-                {
-                    IDictionary state = new Hashtable();
-                    try
-                    {
-                        installer.Uninstall(state);
-                    }
-                    catch
-                    {
-                        throw;
-                    }
-                }
-            }
-            catch
-            {
-                throw;
+                IDictionary state = new Hashtable();
+                installer.Uninstall(state);
             }
         }
 
@@ -123,17 +102,10 @@ namespace SYSAFEN.Licensing.Service
             if (!IsInstalled()) return;
             using (ServiceController controller = new ServiceController(serviceName))
             {
-                try
+                if (controller.Status != ServiceControllerStatus.Running)
                 {
-                    if (controller.Status != ServiceControllerStatus.Running)
-                    {
-                        controller.Start();
-                        controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-                    }
-                }
-                catch
-                {
-                    throw;
+                    controller.Start();
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
                 }
             }
         }
@@ -143,17 +115,10 @@ namespace SYSAFEN.Licensing.Service
             if (!IsInstalled()) return;
             using (ServiceController controller = new ServiceController(serviceName))
             {
-                try
+                if (controller.Status != ServiceControllerStatus.Stopped)
                 {
-                    if (controller.Status != ServiceControllerStatus.Stopped)
-                    {
-                        controller.Stop();
-                        controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    }
-                }
-                catch
-                {
-                    throw;
+                    controller.Stop();
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                 }
             }
         }

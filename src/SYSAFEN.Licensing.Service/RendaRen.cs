@@ -20,7 +20,7 @@ namespace SYSAFEN.Licensing.Service
         double timerInterval = 1000 * 60 * 60;/* milliseconds */
 
         private IContainer components = null;
-        private LicenseManager.ProjectInstaller projectInstaller1;
+        private LicenseManager.ProjectInstaller projectInstaller;
 
         public RendaRen()
         {
@@ -102,7 +102,7 @@ namespace SYSAFEN.Licensing.Service
 
         private void InitializeComponent()
         {
-            this.projectInstaller1 = new LicenseManager.ProjectInstaller();
+            this.projectInstaller = new LicenseManager.ProjectInstaller();
             // 
             // RendaRen
             // 

@@ -44,7 +44,7 @@ namespace LicenseManager
             this.serviceInstaller.DisplayName = "RendaRen";
             this.serviceInstaller.ServiceName = "RendaRen";
             this.serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            this.serviceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
+            this.serviceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller_AfterInstall);
             // 
             // ProjectInstaller
             // 

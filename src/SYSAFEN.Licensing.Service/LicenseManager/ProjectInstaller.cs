@@ -12,7 +12,7 @@ namespace LicenseManager
             InitializeComponent();
         }
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
             using (ServiceController sc = new ServiceController(this.serviceInstaller.ServiceName))
             {
