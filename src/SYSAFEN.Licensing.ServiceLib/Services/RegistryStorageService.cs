@@ -51,8 +51,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
         private static Guid GetLicenseIdFromXml(XmlNode licenseXml)
         {
-            var license = LicenseModel.ParseXml(licenseXml);
-            return license.Id;
+            return LicenseModel.ParseXml(licenseXml).Id;
         }
 
         internal static XmlNode LoadLicense(Guid licenseId)
@@ -74,8 +73,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
                 var xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(licenseXml);
-                var node = xmlDoc.SelectSingleNode("//License");
-                return node;
+                return xmlDoc.SelectSingleNode("//License");
             }
             catch (Exception ex)
             {
@@ -181,8 +179,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
             {
                 if (hKey != null)
                 {
-                    var licenseStorageIds = hKey.GetValueNames();
-                    return licenseStorageIds;
+                    return hKey.GetValueNames();
                 }
 
                 LogService.LogError("Licenses storage key not found in registry.");
@@ -269,8 +266,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
         {
             try
             {                
-                var pvObj = ProductVersionModel.ParseXml(updateXml);
-                return pvObj.ProductName;
+                return ProductVersionModel.ParseXml(updateXml).ProductName;
             }
             catch (Exception ex)
             {
@@ -296,8 +292,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
                 var xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(updateInfo);
-                var node = xmlDoc.SelectSingleNode("//ProductVersion");
-                return node;
+                return xmlDoc.SelectSingleNode("//ProductVersion");
             }
             catch (Exception ex)
             {
@@ -320,11 +315,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                 {
                     if (hKey != null)
                     {
-                        var updateStorageIds = hKey.GetValueNames();
-                        var ids = updateStorageIds.Where(id => !string.IsNullOrEmpty(id))
-                            .Select(id => id)
-                            .ToList();
-                        return ids;
+                        return hKey.GetValueNames().Where(id => !string.IsNullOrEmpty(id)).ToList();
                     }
 
                     LogService.LogError("Updates storage key not found in registry.");

@@ -151,17 +151,15 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
 
                     // Disposed in finally, so that the catch can still read it.
                     response = req.Send();
-                    {
-                        if (response == null)
-                            return false;
+                    if (response == null)
+                        return false;
 
-                        responseXml = new XmlDocument();
-                        responseXml.Load(response.GetResponseStream());
-                        bool success = responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success";
+                    responseXml = new XmlDocument();
+                    responseXml.Load(response.GetResponseStream());
+                    bool success = responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success";
 
-                        MemoryCache.Default.Set(hash, success, DateTime.Now.AddSeconds(1));
-                        return success;
-                    }
+                    MemoryCache.Default.Set(hash, success, DateTime.Now.AddSeconds(1));
+                    return success;
                 }
             }
             catch (Exception ex)
@@ -229,7 +227,6 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
             using (WwwFormUrlencoded req = new WwwFormUrlencoded(serverAddress + ServerInfo.AdminAjaxPage))
             {
                 req.UserAgent = ServerInfo.UserAgent;
-                string serverDomain = new Uri(serverAddress).Host;
                 req.Fields.Add("action", ServerInfo.ActionLogin);
                 req.Fields.Add("log", username);
                 req.Fields.Add("pwd", ConvertToUnsecureString(password));
@@ -241,25 +238,22 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                 {
                     // Disposed in finally, so that the catch can still read it.
                     response = req.Send();
+                    responseXml = new XmlDocument();
+                    responseXml.Load(response.GetResponseStream());
+                    serverMessage = responseXml.SelectSingleNode("//Message").InnerText;
+
+                    if (responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success")
                     {
-
-                        responseXml = new XmlDocument();
-                        responseXml.Load(response.GetResponseStream());
-                        serverMessage = responseXml.SelectSingleNode("//Message").InnerText;
-
-                        if (responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success")
-                        {
-                            LogService.LogDebug("Login attempt succeeded.", true);
-                            failedLoginCount = 0;
-                            response.Cookies = CookieUtil.GetAllCookiesFromHeader(response.Headers["Set-Cookie"], response.ResponseUri.Host);
-                            return response.Cookies;
-                        }
-                        else
-                        {
-                            LogService.LogDebug($"Login attempt failed. Server message: {serverMessage}", true);
-                            ++failedLoginCount;
-                            return null;
-                        }
+                        LogService.LogDebug("Login attempt succeeded.", true);
+                        failedLoginCount = 0;
+                        response.Cookies = CookieUtil.GetAllCookiesFromHeader(response.Headers["Set-Cookie"], response.ResponseUri.Host);
+                        return response.Cookies;
+                    }
+                    else
+                    {
+                        LogService.LogDebug($"Login attempt failed. Server message: {serverMessage}", true);
+                        ++failedLoginCount;
+                        return null;
                     }
                 }
                 catch (Exception ex)
@@ -295,10 +289,7 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
         /// <returns></returns>
         public bool Logout()
         {
-            CookieCollection cookies = Settings.LoginCookies;
-            bool ret = Logout(cookies);
-
-            return ret;
+            return Logout(Settings.LoginCookies);
         }
 
         /// <summary>
@@ -320,18 +311,16 @@ namespace SYSAFEN.Licensing.ServiceLib.Services
                 {
                     // Disposed in finally, so that the catch can still read it.
                     response = req.Send();
+                    responseXml = new XmlDocument();
+                    responseXml.Load(response.GetResponseStream());
+
+                    bool success = responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success";
+                    if (success)
                     {
-                        responseXml = new XmlDocument();
-                        responseXml.Load(response.GetResponseStream());
-
-                        bool success = responseXml.SelectSingleNode("/Response").Attributes["result"].Value == "success";
-                        if (success)
-                        {
-                            Settings.LoginCookies = null;
-                        }
-
-                        return success;
+                        Settings.LoginCookies = null;
                     }
+
+                    return success;
                 }
                 catch (Exception ex)
                 {
