@@ -146,8 +146,7 @@ namespace SYSAFEN.Licensing.Shared.Models
             {
                 try
                 {
-                    License license = LicenseModel.ParseXml(licenseNode);
-                    res.Add(license);
+                    res.Add(LicenseModel.ParseXml(licenseNode));
                 }
                 catch (Exception e)
                 {

@@ -67,9 +67,9 @@ namespace SYSAFEN.Licensing.Shared.Models
 
             try
             {
-                var xmlNode1 = xmlNode.SelectSingleNode("Property[@name='pretty_license_type']");
+                var prettyLicenseTypeNode = xmlNode.SelectSingleNode("Property[@name='pretty_license_type']");
                 // Optional property; when absent, the enum name of LicenseType is shown instead.
-                license.PrettyLicenseType = xmlNode1 != null ? WebUtility.HtmlDecode(xmlNode1.InnerText) : license.LicenseType.ToString();
+                license.PrettyLicenseType = prettyLicenseTypeNode != null ? WebUtility.HtmlDecode(prettyLicenseTypeNode.InnerText) : license.LicenseType.ToString();
             }
             catch (Exception ex)
             {

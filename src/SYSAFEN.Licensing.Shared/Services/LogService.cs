@@ -202,8 +202,7 @@ namespace SYSAFEN.Licensing.Shared.Services
                 return;
 
             var timeStamp = withTimeStamp ? DateTime.Now.ToString("HH:mm:ss.ffff (zzz)", CultureInfo.InvariantCulture) : "";
-            var eString = ExceptionExtension.GetExceptionString(e);
-            WriteToLogFile($"[E] {timeStamp}: {eString}");
+            WriteToLogFile($"[E] {timeStamp}: {ExceptionExtension.GetExceptionString(e)}");
         }
 
         // write to the current log file
