@@ -20,10 +20,10 @@ namespace SYSAFEN.Licensing.Manager
         //constructor for global unhandled exceptions
         public App()
         {
-            AppDomain localizedAppDomain = AppDomain.CurrentDomain;
+            AppDomain currentDomain = AppDomain.CurrentDomain;
             // This receives unhandled exceptions from any thread. Handling it does not stop the
             // process from terminating.
-            localizedAppDomain.UnhandledException +=
+            currentDomain.UnhandledException +=
                 new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
         }
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)

@@ -90,7 +90,7 @@ namespace SYSAFEN.Licensing.Manager.Services
             {
                 if(!retry)
                 {
-                    return ExecuteConnectionAction(action, errorReturnValue, retry = true);
+                    return ExecuteConnectionAction(action, errorReturnValue, retry: true);
                 }
                 else
                 {
@@ -111,9 +111,7 @@ namespace SYSAFEN.Licensing.Manager.Services
             LogService.LogInfo("GetServiceVersion");
 
             return ExecuteConnectionAction(() => {
-                string ret = pipeProxy.GetVersion();
-
-                return ret;
+                return pipeProxy.GetVersion();
             }, null);
         }
 
@@ -191,8 +189,7 @@ namespace SYSAFEN.Licensing.Manager.Services
             LogService.LogInfo($"IsValidAppFeature ({appGuid.ToString()}, {featureId})");
 
             return ExecuteConnectionAction(() => {
-                bool ret = pipeProxy.IsValidAppFeature(appGuid, featureId);
-                return ret;
+                return pipeProxy.IsValidAppFeature(appGuid, featureId);
             }, false);
         }
 
@@ -201,8 +198,7 @@ namespace SYSAFEN.Licensing.Manager.Services
             LogService.LogInfo($"GetAvailableAppFeatures ({appGuid.ToString()})");
 
             return ExecuteConnectionAction(() => {
-                var ret = pipeProxy.GetAvailableAppFeatures(appGuid);
-                return ret;
+                return pipeProxy.GetAvailableAppFeatures(appGuid);
             }, null);
         }
 

@@ -207,19 +207,17 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
         /// </summary>
         public MainWindowPropertyClass findOwnerWindow()
         {
-            var colWindows = Application.Current.Windows;
-            foreach (Window element in colWindows)
+            foreach (Window element in Application.Current.Windows)
             {
                 if (element.Name == "window")
                 {
-                    var mainWindow = new MainWindowPropertyClass()
+                    return new MainWindowPropertyClass()
                     {
                         left = element.Left,
                         top = element.Top,
                         width = element.Width,
                         height = element.Height
                     };
-                    return mainWindow;
                 }
             }
             return null;
@@ -345,7 +343,7 @@ namespace SYSAFEN.Licensing.Manager.ViewModels
                 List<int> progressValues = ProgressValueList.Values.ToList();
 
                 //remove indeterminate progress values:
-                progressValues = progressValues.Where(v => v != (-1)).Select(v => v).ToList();
+                progressValues = progressValues.Where(v => v != (-1)).ToList();
 
                 if (progressValues.Count() == 0) return 0; //avoid division by zero.
 

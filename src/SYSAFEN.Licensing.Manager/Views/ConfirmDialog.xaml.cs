@@ -25,8 +25,7 @@ namespace SYSAFEN.Licensing.Manager.Views
 
         public Window findOwnerWindow()
         {
-            var wc = System.Windows.Application.Current.Windows;
-            foreach (Window w in wc)
+            foreach (Window w in System.Windows.Application.Current.Windows)
             {
                 if (w.Name == "window")
                 {

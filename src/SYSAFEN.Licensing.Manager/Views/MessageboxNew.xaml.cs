@@ -31,8 +31,7 @@ namespace SYSAFEN.Licensing.Manager.Views
 
         public Window findOwnerWindow()
         {
-            var wc = System.Windows.Application.Current.Windows;
-            foreach (Window w in wc)
+            foreach (Window w in System.Windows.Application.Current.Windows)
             {
                 // This matches on x:Name, so renaming the main window silently drops the dialog's
                 // owner.
@@ -62,13 +61,13 @@ namespace SYSAFEN.Licensing.Manager.Views
             // way to move the dialog; DragMove throws for any other button.
             this.MouseDown += (s, args) => { if (args.LeftButton == MouseButtonState.Pressed) this.DragMove(); };
 
-            ImageBrush ibGreySmall = new ImageBrush();
+            ImageBrush buttonOffBrush = new ImageBrush();
             // Relative URIs resolve against this window's XAML location, so moving the file or the
             // images breaks these paths.
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
+            buttonOffBrush.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
 
-            noBtn.Background = ibGreySmall;
-            yesBtn.Background = ibGreySmall;
+            noBtn.Background = buttonOffBrush;
+            yesBtn.Background = buttonOffBrush;
 
             ImageBrush ibTitleBlue = new ImageBrush();
             ibTitleBlue.ImageSource = new BitmapImage(new Uri("../../Resources/Backgrounds/Dialog Header BG.png", UriKind.Relative));
@@ -77,33 +76,33 @@ namespace SYSAFEN.Licensing.Manager.Views
 
         private void YesBtn_MouseEnter(object sender, MouseEventArgs e)
         {
-            ImageBrush ibGreySmall = new ImageBrush();
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN On.png", UriKind.Relative));
-            yesBtn.Background = ibGreySmall;
+            ImageBrush buttonOnBrush = new ImageBrush();
+            buttonOnBrush.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN On.png", UriKind.Relative));
+            yesBtn.Background = buttonOnBrush;
 
             e.Handled = true;
         }
 
         private void YesBtn_MouseLeave(object sender, MouseEventArgs e)
         {
-            ImageBrush ibGreySmall = new ImageBrush();
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
-            yesBtn.Background = ibGreySmall;
+            ImageBrush buttonOffBrush = new ImageBrush();
+            buttonOffBrush.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
+            yesBtn.Background = buttonOffBrush;
             
         }
 
         private void NoBtn_MouseEnter(object sender, MouseEventArgs e)
         {
-            ImageBrush ibGreySmall = new ImageBrush();
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN On.png", UriKind.Relative));
-            noBtn.Background = ibGreySmall;
+            ImageBrush buttonOnBrush = new ImageBrush();
+            buttonOnBrush.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN On.png", UriKind.Relative));
+            noBtn.Background = buttonOnBrush;
         }
 
         private void NoBtn_MouseLeave(object sender, MouseEventArgs e)
         {
-            ImageBrush ibGreySmall = new ImageBrush();
-            ibGreySmall.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
-            noBtn.Background = ibGreySmall;
+            ImageBrush buttonOffBrush = new ImageBrush();
+            buttonOffBrush.ImageSource = new BitmapImage(new Uri("../../Resources/Buttons/Dialog Footer BTN Off.png", UriKind.Relative));
+            noBtn.Background = buttonOffBrush;
         }
 
         private void YesBtn_GotFocus(object sender, RoutedEventArgs e)
